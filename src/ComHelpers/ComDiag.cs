@@ -27,7 +27,7 @@ namespace ComHelpers
 
         const int MEMBERID_NIL = unchecked((int)0xffffffff);
 
-        static Guid IID_IUnknown;
+        static Guid IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
         static Guid IID_IProvideClassInfo;
 
         /// <summary>

@@ -48,5 +48,29 @@ namespace ComHelpers.Tests
 
             Assert.Equal(new[] { "Dump interfaces for IUnknown 0x00000000", "--", "--" }, lines);
         }
+
+        delegate int QueryServiceFn(IntPtr self, ref Guid sid, ref Guid riid, out IntPtr ppv);
+
+        [Fact]
+        public void DumpServices_ListsOnlyTheServicesGivenForIUnknown()
+        {
+            Guid[] services = { new Guid("00000300-0000-0010-8000-00AA006D2EA4"), new Guid("8856F961-340A-11D0-A96B-00C04FD705A2") };
+            IntPtr pUnk = IntPtr.Zero;
+            QueryServiceFn queryService = (IntPtr self, ref Guid sid, ref Guid riid, out IntPtr ppv) =>
+            {
+                ppv = (riid == NativeObject.IID_IUnknown && Array.IndexOf(services, sid) >= 0) ? pUnk : IntPtr.Zero;
+                return (ppv == IntPtr.Zero) ? unchecked((int)0x80004002) : 0;
+            };
+            pUnk = NativeObject.Create(new[] { new Guid("6D5140C1-7436-11CE-8034-00AA006009FA") }, queryService);
+
+            string[] lines = capture(() => ComDiag.DumpServices(pUnk));
+
+            Assert.Equal(6, lines.Length);
+            Assert.StartsWith("00000300-0000-0010-8000-00aa006d2ea4 : [0x", lines[2]);
+            Assert.EndsWith("] IID_IADOConnection", lines[2]);
+            Assert.EndsWith("] SID_SADOConnection", lines[3]);
+            Assert.StartsWith("{8856f961-340a-11d0-a96b-00c04fd705a2} : [0x", lines[4]);
+            Assert.EndsWith("] Microsoft Web Browser", lines[4]);
+        }
     } // ComDiagTests
 } // namespace ComHelpers.Tests
