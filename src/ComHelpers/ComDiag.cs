@@ -28,7 +28,7 @@ namespace ComHelpers
         const int MEMBERID_NIL = unchecked((int)0xffffffff);
 
         static Guid IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
-        static Guid IID_IProvideClassInfo;
+        static Guid IID_IProvideClassInfo = new Guid("B196B283-BAB4-101A-B69C-00AA00341D07");
 
         /// <summary>
         /// Some entries share a GUID under an interface name and a service name, so a single hit
@@ -214,7 +214,22 @@ namespace ComHelpers
             {
                 IntPtr pProvideClassInfo;
                 Marshal.QueryInterface(pUnk, ref IID_IProvideClassInfo, out pProvideClassInfo);
-                Object o2 = Marshal.PtrToStructure(pProvideClassInfo, typeof(IProvideClassInfo));
+                if (pProvideClassInfo != IntPtr.Zero)
+                {
+                    Object o2 = Marshal.GetObjectForIUnknown(pProvideClassInfo);
+                    // GetClassInfo writes the ITypeInfo pointer at the address it is given.
+                    IntPtr ppTI = Marshal.AllocCoTaskMem(IntPtr.Size);
+                    Marshal.WriteIntPtr(ppTI, IntPtr.Zero);
+                    ((IProvideClassInfo)o2).GetClassInfo(ppTI);
+                    IntPtr pTI = Marshal.ReadIntPtr(ppTI);
+                    Marshal.FreeCoTaskMem(ppTI);
+                    if (pTI != IntPtr.Zero)
+                    {
+                        InternalDumpTypeInfo((UCOMITypeInfo)Marshal.GetObjectForIUnknown(pTI));
+                        Marshal.Release(pTI);
+                    }
+                    Marshal.Release(pProvideClassInfo);
+                }
             }
 
             dump("--");

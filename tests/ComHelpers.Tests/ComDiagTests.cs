@@ -72,5 +72,45 @@ namespace ComHelpers.Tests
             Assert.StartsWith("{8856f961-340a-11d0-a96b-00c04fd705a2} : [0x", lines[4]);
             Assert.EndsWith("] Microsoft Web Browser", lines[4]);
         }
+
+        delegate int GetClassInfoFn(IntPtr self, IntPtr ppTI);
+        delegate int GetDocumentationFn(IntPtr self, int memid, IntPtr pName, IntPtr pDoc, IntPtr pContext, IntPtr pHelpFile);
+
+        [Fact]
+        public void DumpTypeInfo_PrintsTheClassNameFromItsTypeInfo()
+        {
+            GetDocumentationFn getDocumentation = (self, memid, pName, pDoc, pContext, pHelpFile) =>
+            {
+                Marshal.WriteIntPtr(pName, Marshal.StringToBSTR("WebBrowser"));
+                Marshal.WriteIntPtr(pDoc, IntPtr.Zero);
+                Marshal.WriteInt32(pContext, 0);
+                Marshal.WriteIntPtr(pHelpFile, IntPtr.Zero);
+                return 0;
+            };
+            // GetDocumentation is ITypeInfo's slot 12, after the nine methods before it.
+            IntPtr pTI = NativeObject.Create(new[] { new Guid("00020401-0000-0000-C000-000000000046") },
+                null, null, null, null, null, null, null, null, null, getDocumentation);
+            GetClassInfoFn getClassInfo = (self, ppTI) =>
+            {
+                Marshal.WriteIntPtr(ppTI, pTI);
+                return 0;
+            };
+            IntPtr pUnk = NativeObject.Create(new[] { new Guid("B196B283-BAB4-101A-B69C-00AA00341D07") }, getClassInfo);
+
+            string[] lines = capture(() => ComDiag.DumpTypeInfo(pUnk));
+
+            Assert.Equal(new[] { "Dump Type Info for IUnknown 0x" + pUnk.ToInt64().ToString("X8"), "--", "WebBrowser", "--" }, lines);
+        }
+
+        [Fact]
+        public void DumpTypeInfo_WithoutIProvideClassInfo_PrintsHeaderAndSeparatorsOnly()
+        {
+            IntPtr pUnk = Marshal.GetIUnknownForObject(new object());
+
+            string[] lines = capture(() => ComDiag.DumpTypeInfo(pUnk));
+            Marshal.Release(pUnk);
+
+            Assert.Equal(new[] { "Dump Type Info for IUnknown 0x" + pUnk.ToInt64().ToString("X8"), "--", "--" }, lines);
+        }
     } // ComDiagTests
 } // namespace ComHelpers.Tests
