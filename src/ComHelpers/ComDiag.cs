@@ -103,6 +103,7 @@ namespace ComHelpers
                         // The key's default value holds the friendly name. When it is missing, the
                         // line carries the GUID alone.
                         object obj = nameKey.GetValue("");
+                        nameKey.Close();
                         string nameValue = (obj == null) ? "" : obj.ToString();
                         dump(name + " : [0x" + toHex(ppv) + "] " + nameValue);
                         // QueryInterface added a reference, so it is released once printed.
@@ -190,6 +191,7 @@ namespace ComHelpers
                     {
                         RegistryKey nameKey = key.OpenSubKey(name);
                         object obj = nameKey.GetValue("");
+                        nameKey.Close();
                         string nameValue = (obj == null) ? "" : obj.ToString();
                         dump(name + " : [0x" + toHex(ppv) + "] " + nameValue);
                         Marshal.Release(ppv);
