@@ -218,11 +218,11 @@ namespace ComHelpers
                 Marshal.QueryInterface(pUnk, ref IID_IProvideClassInfo, out pProvideClassInfo);
                 if (pProvideClassInfo != IntPtr.Zero)
                 {
-                    Object o2 = Marshal.GetObjectForIUnknown(pProvideClassInfo);
+                    Object classInfoProvider = Marshal.GetObjectForIUnknown(pProvideClassInfo);
                     // GetClassInfo writes the ITypeInfo pointer at the address it is given.
                     IntPtr ppTI = Marshal.AllocCoTaskMem(IntPtr.Size);
                     Marshal.WriteIntPtr(ppTI, IntPtr.Zero);
-                    ((IProvideClassInfo)o2).GetClassInfo(ppTI);
+                    ((IProvideClassInfo)classInfoProvider).GetClassInfo(ppTI);
                     IntPtr pTI = Marshal.ReadIntPtr(ppTI);
                     Marshal.FreeCoTaskMem(ppTI);
                     if (pTI != IntPtr.Zero)
@@ -237,7 +237,7 @@ namespace ComHelpers
             dump("--");
         }
 
-        private static void InternalDumpTypeInfo(System.Runtime.InteropServices.UCOMITypeInfo ti)
+        private static void InternalDumpTypeInfo(UCOMITypeInfo ti)
         {
             if (ti == null)
             {
